@@ -1,6 +1,5 @@
 // Stand-in for agsXMPP: an XMPP client over plain TCP (SASL PLAIN, binding, session) with what EntryPoint
-// uses. It does not act on UseStartTLS, AutoAgents, AutoPresence, AutoRoster and AutoResolveConnectServer,
-// so the roster events are never raised.
+// uses. It ignores the Use*/Auto* settings and raises no roster, OnClose or OnSocketError events.
 using System;
 using System.IO;
 using System.Linq;
@@ -120,10 +119,7 @@ namespace agsXMPP
 				m_IsClosed = true;
 				m_tcp.Close();
 			}
-			if (ex != null && !(ex is EndOfStreamException))
-				OnSocketError?.Invoke(this, ex);
 			SetState(XmppConnectionState.Disconnected);
-			OnClose?.Invoke(this);
 		}
 
 		private void Run(String sUser, String sPassword)
