@@ -104,16 +104,19 @@ namespace vs.com.galretro.dds.agsxmpp.client
 		{
 			// When not ready the message is queued in m_quesNotSentMsg; the queue is synchronized
 			// because the RabbitMQ callbacks and the XMPP events run on different threads.
-			if (m_IsXMPPReady)
+			lock (m_quesNotSentMsg.SyncRoot)
 			{
-				m_xmppCon.Send(new agsXMPP.protocol.client.Message(jidTo, agsXMPP.protocol.client.MessageType.chat, sMsg));
-				if (base.ConfigInfo.LogLevel >= vs.com.dalbero.gdsbg.easbu.dci.ped.DCILogLevelEnum.TRACE)
-					System.Console.WriteLine("message is sent to XMPP service: message = {0}", sMsg);
-			}
-			else
-			{
-				// the message is saved for later retransmission.
-				m_quesNotSentMsg.Enqueue(sMsg);
+				if (m_IsXMPPReady)
+				{
+					m_xmppCon.Send(new agsXMPP.protocol.client.Message(jidTo, agsXMPP.protocol.client.MessageType.chat, sMsg));
+					if (base.ConfigInfo.LogLevel >= vs.com.dalbero.gdsbg.easbu.dci.ped.DCILogLevelEnum.TRACE)
+						System.Console.WriteLine("message is sent to XMPP service: message = {0}", sMsg);
+				}
+				else
+				{
+					// the message is saved for later retransmission.
+					m_quesNotSentMsg.Enqueue(sMsg);
+				}
 			}
 			return;
 		}
@@ -169,18 +172,21 @@ namespace vs.com.galretro.dds.agsxmpp.client
 
 					// Pending messages are flushed on the first presence received after login,
 					// before m_IsXMPPReady is set, so new messages keep queuing behind them rather
-					// than overtaking them.
-					while (m_quesNotSentMsg.Count != 0)
+					// than overtaking them; the queue's lock keeps any from queuing after the flush.
+					lock (m_quesNotSentMsg.SyncRoot)
 					{
-						String sMsg = m_quesNotSentMsg.Dequeue() as String;
-						m_xmppCon.Send(new agsXMPP.protocol.client.Message(m_jidTo, agsXMPP.protocol.client.MessageType.chat, sMsg));
-						if (base.ConfigInfo.LogLevel >= vs.com.dalbero.gdsbg.easbu.dci.ped.DCILogLevelEnum.TRACE)
-							System.Console.WriteLine("[DEQUEUE!] message is sent to XMPP service: message = {0}", sMsg);
-					}
+						while (m_quesNotSentMsg.Count != 0)
+						{
+							String sMsg = m_quesNotSentMsg.Dequeue() as String;
+							m_xmppCon.Send(new agsXMPP.protocol.client.Message(m_jidTo, agsXMPP.protocol.client.MessageType.chat, sMsg));
+							if (base.ConfigInfo.LogLevel >= vs.com.dalbero.gdsbg.easbu.dci.ped.DCILogLevelEnum.TRACE)
+								System.Console.WriteLine("[DEQUEUE!] message is sent to XMPP service: message = {0}", sMsg);
+						}
 
-					// Readiness is raised here and not in OnLogin, so sends wait until presence
-					// traffic has arrived.
-					m_IsXMPPReady = true;
+						// Readiness is raised here and not in OnLogin, so sends wait until presence
+						// traffic has arrived.
+						m_IsXMPPReady = true;
+					}
 				});
 
 			m_xmppCon.OnLogin += new ObjectHandler((object sender) =>
@@ -198,15 +204,14 @@ namespace vs.com.galretro.dds.agsxmpp.client
 						// 防止准备前断开重连
 						lock (this)
 						{
+							// Cleared on every drop so that sendXMPPMessage queues messages
+							// during the reconnect instead of sending on the closed connection.
+							m_IsXMPPReady = false;
 							// The null check under lock keeps a single watchdog timer, so repeated
 							// Disconnected events do not stack timers; the same field is shared
 							// with the Connecting branch below.
 							if (m_tmrSetPresence == null)
 							{
-								// Cleared before the timer starts so that sendXMPPMessage queues
-								// messages during the reconnect instead of sending on the closed
-								// connection.
-								m_IsXMPPReady = false;
 								// Reconnect watchdog: first tick after 500 ms, then every 5 s;
 								// each tick either stops the timer once a session has started or
 								// closes and rebuilds the whole connection with
@@ -237,15 +242,16 @@ namespace vs.com.galretro.dds.agsxmpp.client
 						{
 							if (m_tmrSetPresence == null)
 							{
-								// One-shot 10 s timeout for a connect attempt: if it fires, the
-								// connection is closed, which raises Disconnected and hands over
-								// to the reconnect watchdog above.
+								// One-shot 10 s timeout for a connect attempt: if no session has
+								// started by then, the connection is closed, which raises
+								// Disconnected and hands over to the reconnect watchdog above.
 								m_tmrSetPresence = new Timer(
 								(state1) =>
 								{
 									m_tmrSetPresence.Dispose();
 									m_tmrSetPresence = null;
-									m_xmppCon.Close();
+									if (m_xmppCon.XmppConnectionState != XmppConnectionState.SessionStarted)
+										m_xmppCon.Close();
 								}, null, 10000, Timeout.Infinite);
 							}
 

@@ -126,20 +126,19 @@ public class EntryPointTests
 	}
 
 	[Fact]
-	public void Reconnect_AfterConnectTimeout_KeepsForwardingInOrder()
+	public void Reconnect_SessionOutlivesConnectTimeout_DropKeepsForwardingInOrder()
 	{
 		String sQueue = NewQueue();
 		String[] asText = Texts(3);
 		EntryPoint ep = NewEntryPoint(sQueue);
-		// the connect timer closes the first session 10 s after start; a text is published at that moment
 		XmppClientConnection xmppFirst = (XmppClientConnection)typeof(EntryPoint).GetField("m_xmppCon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ep);
-		int iDisconnects = 0;
-		xmppFirst.OnXmppConnectionStateChanged += (sender, state) =>
-			{
-				if (state == XmppConnectionState.Disconnected && Interlocked.Increment(ref iDisconnects) == 1)
-					Publish(sQueue, asText[1]);
-			};
 		Publish(sQueue, asText[0]);
+		WaitBob(asText[0]);
+		// the 10 s connect timer leaves the started session open; then the session drops
+		Thread.Sleep(11000);
+		Assert.Equal(XmppConnectionState.SessionStarted, xmppFirst.XmppConnectionState);
+		xmppFirst.Close();
+		Publish(sQueue, asText[1]);
 		WaitBob(asText[0], asText[1]);
 		Publish(sQueue, asText[2]);
 		WaitBob(asText);
