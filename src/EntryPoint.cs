@@ -35,7 +35,7 @@ namespace vs.com.galretro.dds.agsxmpp.client
         private String m_sRabbitMQClientInput;  // RabbitMQClient input queue
 		private Thread m_thdMQ;
 		private IRabbitMQClient m_IRabbitMQClient; // RabbitMQClient reference
-		private volatile Timer m_tmrSetPresence = null;
+		private volatile Timer m_tmrReconnect = null;
 		private volatile Boolean m_IsXMPPReady = false;  // XMPP connection is established and authenticated is OK.
 		private Queue m_quesNotSentMsg = Queue.Synchronized(new Queue());   // assured not sent messages
 
@@ -210,20 +210,20 @@ namespace vs.com.galretro.dds.agsxmpp.client
 							// The null check under lock keeps a single watchdog timer, so repeated
 							// Disconnected events do not stack timers; the same field is shared
 							// with the Connecting branch below.
-							if (m_tmrSetPresence == null)
+							if (m_tmrReconnect == null)
 							{
 								// Reconnect watchdog: first tick after 500 ms, then every 5 s;
 								// each tick either stops the timer once a session has started or
 								// closes and rebuilds the whole connection with
 								// setupXMPPService().
-								m_tmrSetPresence = new Timer(
+								m_tmrReconnect = new Timer(
 								(state1) =>
 								{
 									if (m_xmppCon.XmppConnectionState == XmppConnectionState.SessionStarted)
 									{
 										// 已连接，断开定时器
-										m_tmrSetPresence.Dispose();
-										m_tmrSetPresence = null;
+										m_tmrReconnect.Dispose();
+										m_tmrReconnect = null;
 									}
 									else
 									{
@@ -240,16 +240,16 @@ namespace vs.com.galretro.dds.agsxmpp.client
 						// 防止断开重连失败
 						lock (this)
 						{
-							if (m_tmrSetPresence == null)
+							if (m_tmrReconnect == null)
 							{
 								// One-shot 10 s timeout for a connect attempt: if no session has
 								// started by then, the connection is closed, which raises
 								// Disconnected and hands over to the reconnect watchdog above.
-								m_tmrSetPresence = new Timer(
+								m_tmrReconnect = new Timer(
 								(state1) =>
 								{
-									m_tmrSetPresence.Dispose();
-									m_tmrSetPresence = null;
+									m_tmrReconnect.Dispose();
+									m_tmrReconnect = null;
 									if (m_xmppCon.XmppConnectionState != XmppConnectionState.SessionStarted)
 										m_xmppCon.Close();
 								}, null, 10000, Timeout.Infinite);
