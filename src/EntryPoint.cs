@@ -272,7 +272,7 @@ namespace vs.com.galretro.dds.agsxmpp.client
 				if (m_IRabbitMQClient == null)
 				{
 					IApplicationContext ctx = ContextRegistry.GetContext();
-					m_IRabbitMQClient = ((IObjectFactory)ctx)["RabbitMQ_ClientApp"] as IRabbitMQClient;
+					m_IRabbitMQClient = ctx["RabbitMQ_ClientApp"] as IRabbitMQClient;
 				}
 				return m_IRabbitMQClient;
 			}
@@ -336,8 +336,6 @@ namespace vs.com.galretro.dds.agsxmpp.client
 			base.start();
 
 			System.Console.Out.WriteLine("{0}: start() is called.", MethodInfo.GetCurrentMethod().DeclaringType.Assembly.FullName);
-			IApplicationContext ctx = ContextRegistry.GetContext();
-
 			// heartbeat
 			while (IsStopped == false)
 			{
