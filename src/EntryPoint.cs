@@ -59,11 +59,11 @@ namespace vs.com.galretro.dds.agsxmpp.client
 				m_jidFrom = new Jid(asAccount[0], m_asXMPPServerAdr[0], "/");
 			else
 			{
-				String[] as2 = asAccount[1].Split(',');
-				if (as2.Length == 1)
+				String[] asServerResource = asAccount[1].Split(',');
+				if (asServerResource.Length == 1)
 					m_jidFrom = new Jid(asAccount[0], asAccount[1], "/");
 				else
-					m_jidFrom = new Jid(asAccount[0], as2[0], as2[1]);
+					m_jidFrom = new Jid(asAccount[0], asServerResource[0], asServerResource[1]);
 			}
 
 			asAccount = m_sXMPPClientAccountTo.Split('@');
@@ -72,11 +72,11 @@ namespace vs.com.galretro.dds.agsxmpp.client
 				m_jidTo = new Jid(asAccount[0], m_asXMPPServerAdr[0], "/");
 			else
 			{
-				String[] as2 = asAccount[1].Split(',');
-				if (as2.Length == 1)
+				String[] asServerResource = asAccount[1].Split(',');
+				if (asServerResource.Length == 1)
 					m_jidTo = new Jid(asAccount[0], asAccount[1], "/");
 				else
-					m_jidTo = new Jid(asAccount[0], as2[0], as2[1]);
+					m_jidTo = new Jid(asAccount[0], asServerResource[0], asServerResource[1]);
 			}
 
 			// Queue consumption starts before the XMPP connection exists; early messages go to
